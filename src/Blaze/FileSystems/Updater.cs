@@ -156,6 +156,9 @@ namespace Blaze.FileSystems
                 mLog.Info(string.Format("[Updater_Thread]状态异常:{0}", State));
                 throw new InvalidOperationException();
             }
+            // Silent updaters skip waiting for Confirm in the Pending state. Set before queuing,
+            // as a queued updater is started by doWork.
+            mConfirmed = Silent;
             if (mWorkingCount >= mMaxWorkerCount)
             {
                 mLog.Info(string.Format("[Updater_Thread]并发已满({0}/{1})，加入队列，排队={2}", mWorkingCount, mMaxWorkerCount, mQueuedUpdaters.Count));
@@ -163,8 +166,6 @@ namespace Blaze.FileSystems
                 mQueuedUpdaters.Enqueue(this);
                 return;
             }
-            // Silent updaters skip waiting for Confirm in the Pending state.
-            mConfirmed = Silent;
             mLog.Info("[Updater_Thread]确保线程队列已关闭");
             stopUpdaterThread();
             mLog.Info("[Updater_Thread] doWrok");
@@ -194,6 +195,8 @@ namespace Blaze.FileSystems
 
         private void doWork()
         {
+            // Counted out in run's finally.
+            Interlocked.Increment(ref mWorkingCount);
             mUpdateThread = new Thread(run);
             mUpdateThread.Start();
             mLog.Info("[Updater_Thread]Updater线程启动");
@@ -208,34 +211,36 @@ namespace Blaze.FileSystems
             mTotalSize = 0;
             State = Statement.Fetch;
             mStartDownIndexTime = DateTime.Now;
+            // Reset so that run waits for this pass to finish.
+            mIsDownloadIndexsOK = false;
             mIndexThread = new Thread(downloaderIndex);
             mIndexThread.Start();
-            // A Timeout of zero or less waits for the index thread without limit.
-            if (Timeout > 0)
-            {
-                while (!mIsDownloadIndexsOK)
-                {
-                    if ((int)(DateTime.Now - mStartDownIndexTime).TotalMilliseconds >= Timeout)
-                    {
-                        mLog.Error("[Updater_Task]下载索引清单超时");
-                        State = Statement.Fail;
-                        mIndexThread.Abort();
-                        return;
-                    }
-                    Thread.Sleep(100);
-                }
-            }
-            else
-            {
-                while (!mIsDownloadIndexsOK)
-                {
-                    Thread.Sleep(100);
-                }
-            }
-
-            mLog.Info(string.Format("[Updater_Thread]任务启动，已下载索引={0}", mIndexFiles.Count));
             try
             {
+                // A Timeout of zero or less waits for the index thread without limit.
+                if (Timeout > 0)
+                {
+                    while (!mIsDownloadIndexsOK)
+                    {
+                        if ((int)(DateTime.Now - mStartDownIndexTime).TotalMilliseconds >= Timeout)
+                        {
+                            mLog.Error("[Updater_Task]下载索引清单超时");
+                            State = Statement.Fail;
+                            mIndexThread.Abort();
+                            return;
+                        }
+                        Thread.Sleep(100);
+                    }
+                }
+                else
+                {
+                    while (!mIsDownloadIndexsOK)
+                    {
+                        Thread.Sleep(100);
+                    }
+                }
+
+                mLog.Info(string.Format("[Updater_Thread]任务启动，已下载索引={0}", mIndexFiles.Count));
                 mLog.Info("[Updater_Thread]所有清单文件已准备就绪");
                 var entries = new Dictionary<string, IndexEntry>();
                 foreach (IndexFile indexFile in mIndexFiles)
@@ -340,6 +345,7 @@ namespace Blaze.FileSystems
             finally
             {
                 mLog.Info("[Updater_Thread]准备下一组updater");
+                Interlocked.Decrement(ref mWorkingCount);
                 // Hands the free slot to one queued updater. The loop repeats only when TryDequeue
                 // fails while items remain.
                 while (mQueuedUpdaters.Count > 0)
@@ -357,8 +363,6 @@ namespace Blaze.FileSystems
 
         private void downloaderIndex()
         {
-            // Reset so that run waits for this pass to finish.
-            mIsDownloadIndexsOK = false;
             mIndexFiles.Clear();
             foreach (string indexName in mIndexNames)
             {
