@@ -91,13 +91,23 @@ public class UpdaterTests
     [Fact]
     public void FailsWhenTheIndexServerDoesNotAnswerInTime()
     {
+        using (var slow = new ResourceServer())
         using (var server = new ResourceServer())
         {
-            server.Held.Add("/bfs/indexes/slow");
-            var updater = new Updater(new FileSystem(TempFolder())) { ResServer = server.Url, Silent = true, Timeout = 300 };
-            updater.Add("slow");
-            RunToEnd(updater);
-            Assert.Equal(Updater.Statement.Fail, updater.State);
+            slow.Held.Add("/bfs/indexes/slow");
+            server.PutIndex("main", Encoding.UTF8.GetBytes("after the timeouts"));
+            for (int i = 0; i < 2; i++)
+            {
+                var updater = new Updater(new FileSystem(TempFolder())) { ResServer = slow.Url, Silent = true, Timeout = 300 };
+                updater.Add("slow");
+                RunToEnd(updater);
+                Assert.Equal(Updater.Statement.Fail, updater.State);
+            }
+            // The timed-out runs have freed their slots.
+            var next = new Updater(new FileSystem(TempFolder())) { ResServer = server.Url, Silent = true };
+            next.Add("main");
+            RunToEnd(next);
+            Assert.Equal(Updater.Statement.Success, next.State);
         }
     }
 
@@ -161,7 +171,7 @@ public class UpdaterTests
 
     internal static void WaitFor(Func<bool> condition)
     {
-        DateTime deadline = DateTime.Now.AddSeconds(30);
+        DateTime deadline = DateTime.Now.AddSeconds(10);
         while (!condition() && DateTime.Now < deadline)
         {
             Thread.Sleep(10);
