@@ -88,6 +88,17 @@ public class ScreenBlurTests
         Assert.False(renderer.enabled);
         PlayerLoop.RunFrame();
         Assert.Equal(new Color32(0, 255, 0, 255), at(texture, 0));
+
+        // A capture after the screen turns takes its new size.
+        effect.enabled = false;
+        Screen.SetResolution(1080, 1920, true);
+        PlayerLoop.RunFrame();
+        effect.enabled = true;
+        PlayerLoop.RunFrame();
+        Screen.SetResolution(1920, 1080, true);
+        texture = (Texture2D)effect.Material.mainTexture;
+        Assert.Equal(new[] { 135, 240 }, new[] { texture.width, texture.height });
+        Assert.Equal(new Color32(0, 0, 255, 255), at(texture, 134));
         Application.Quit();
     }
 

@@ -112,6 +112,43 @@ public class UpdaterTests
     }
 
     [Fact]
+    public void FailsWhenTheIndexIsNotServedWhole()
+    {
+        using (var server = new ResourceServer { Status = 203 })
+        {
+            server.PutIndex("main", Encoding.UTF8.GetBytes("partly served"));
+            // A response left open would hold one of the two connections to the server.
+            for (int i = 0; i < 3; i++)
+            {
+                // With no timeout, only the index thread's failure ends the run.
+                var updater = new Updater(new FileSystem(TempFolder())) { ResServer = server.Url, Silent = true, Timeout = 0 };
+                updater.Add("main");
+                RunToEnd(updater);
+                Assert.Equal(Updater.Statement.Fail, updater.State);
+            }
+        }
+    }
+
+    [Fact]
+    public void StopEndsARunThatWaitsForConfirm()
+    {
+        using (var server = new ResourceServer())
+        {
+            byte[] data = Encoding.UTF8.GetBytes("never downloaded");
+            server.PutIndex("main", data);
+            var updater = new Updater(new FileSystem(TempFolder())) { ResServer = server.Url };
+            updater.Add("main");
+            updater.Start();
+            WaitFor(() => updater.State == Updater.Statement.Pending);
+            updater.Stop();
+            updater.Confirm();
+            Thread.Sleep(500);
+            Assert.Equal(Updater.Statement.Idle, updater.State);
+            Assert.False(server.Requests.ContainsKey("/bfs/objects/" + ResourceServer.HashedPath(data)));
+        }
+    }
+
+    [Fact]
     public void QueuesAThirdUpdaterUntilASlotFrees()
     {
         using (var server = new ResourceServer())
@@ -218,6 +255,9 @@ public class UpdaterTests
         // Paths that are never answered.
         public HashSet<string> Held { get; } = new HashSet<string>();
 
+        // The status of answers with a body.
+        public int Status { get; set; } = 200;
+
         public static string Hash(byte[] data)
         {
             using (MD5 md5 = MD5.Create())
@@ -278,7 +318,7 @@ public class UpdaterTests
                     continue;
                 }
                 string file = Folder + path;
-                context.Response.StatusCode = File.Exists(file) ? 200 : 404;
+                context.Response.StatusCode = File.Exists(file) ? Status : 404;
                 if (File.Exists(file))
                 {
                     byte[] data = File.ReadAllBytes(file);

@@ -17,14 +17,14 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width
-        {
-            get { return 1920; }
-        }
+        public static int width { get; private set; } = 1920;
 
-        public static int height
+        public static int height { get; private set; } = 1080;
+
+        public static void SetResolution(int width, int height, bool fullscreen)
         {
-            get { return 1080; }
+            Screen.width = width;
+            Screen.height = height;
         }
     }
 

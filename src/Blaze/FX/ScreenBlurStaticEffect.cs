@@ -130,10 +130,11 @@ namespace Blaze.FX
             // At SampleLevel 0.125, a 1920x1080 screen gives a 240x135 capture.
             int targetWidth = (int)(Screen.width * SampleLevel);
             int targetHeight = (int)(Screen.height * SampleLevel);
-            // The texture and the StackBlur tables are built once at the size of the first
-            // capture, and later captures reuse them.
-            if (Texture == null)
+            // The texture and the StackBlur tables are built at the size of the capture, and later
+            // captures of the same size reuse them.
+            if (Texture == null || Texture.width != targetWidth || Texture.height != targetHeight)
             {
+                Destroy(Texture);
                 Texture = new Texture2D(targetWidth, targetHeight, TextureFormat.RGB24, false);
                 //增加预运算，提升效率
                 mStackBlur = new StackBlur(Texture.width, Texture.height, MaxStrength);
@@ -145,8 +146,9 @@ namespace Blaze.FX
             // Cameras render from lowest depth up, so higher-depth cameras draw on top, as on
             // screen.
             mCameras.Sort(sortByDepth);
-            if (mRenderTexture == null)
+            if (mRenderTexture == null || mRenderTexture.width != targetWidth || mRenderTexture.height != targetHeight)
             {
+                RenderTexture.ReleaseTemporary(mRenderTexture);
                 mRenderTexture = RenderTexture.GetTemporary(targetWidth, targetHeight);
             }
             RenderTexture.active = mRenderTexture;
@@ -166,11 +168,13 @@ namespace Blaze.FX
             Material.mainTexture = Texture;
 
             mPixels = Texture.GetPixels32();
-            if (mModifiedPixels == null)
+            if (mModifiedPixels == null || mModifiedPixels.Length != mPixels.Length)
             {
                 mModifiedPixels = new Color32[mPixels.Length];
             }
             mIsInitialized = true;
+            // A new capture is blurred and shown even at the last strength.
+            mLastStrength = -1;
         }
 
         private void OnApplicationQuit()
@@ -181,6 +185,7 @@ namespace Blaze.FX
         private void OnDestroy()
         {
             RenderTexture.ReleaseTemporary(mRenderTexture);
+            Destroy(Texture);
         }
     }
 }

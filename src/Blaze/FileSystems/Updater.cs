@@ -20,8 +20,8 @@ namespace Blaze.FileSystems
         private static readonly ConcurrentQueue<Updater> mQueuedUpdaters = new ConcurrentQueue<Updater>();
         private static int mWorkingCount;
 
-        private readonly ConcurrentBag<Worker> mWorkers = new ConcurrentBag<Worker>();
-        private readonly ConcurrentBag<Worker> mWaittingWorkers = new ConcurrentBag<Worker>();
+        private ConcurrentBag<Worker> mWorkers = new ConcurrentBag<Worker>();
+        private ConcurrentBag<Worker> mWaittingWorkers = new ConcurrentBag<Worker>();
         private List<Thread> mDownloadThreadList = new List<Thread>();
         private List<IndexFile> mIndexFiles = new List<IndexFile>();
         private object mRunningThreadCountLock = new object();
@@ -31,6 +31,7 @@ namespace Blaze.FileSystems
         private bool mDownloadThreadRunFlag;
         private Thread mIndexThread;
         private bool mIsDownloadIndexsOK;
+        private Exception mIndexException;
         private DateTime mStartDownIndexTime;
         private int mRunningThreadCount;
         private FileSystem mFileSystem;
@@ -209,10 +210,14 @@ namespace Blaze.FileSystems
         private void run()
         {
             mTotalSize = 0;
+            // Workers of an earlier run count neither in the statistics nor as left undone.
+            mWorkers = new ConcurrentBag<Worker>();
+            mWaittingWorkers = new ConcurrentBag<Worker>();
             State = Statement.Fetch;
             mStartDownIndexTime = DateTime.Now;
             // Reset so that run waits for this pass to finish.
             mIsDownloadIndexsOK = false;
+            mIndexException = null;
             mIndexThread = new Thread(downloaderIndex);
             mIndexThread.Start();
             try
@@ -238,6 +243,10 @@ namespace Blaze.FileSystems
                     {
                         Thread.Sleep(100);
                     }
+                }
+                if (mIndexException != null)
+                {
+                    throw mIndexException;
                 }
 
                 mLog.Info(string.Format("[Updater_Thread]任务启动，已下载索引={0}", mIndexFiles.Count));
@@ -363,18 +372,26 @@ namespace Blaze.FileSystems
 
         private void downloaderIndex()
         {
-            mIndexFiles.Clear();
-            foreach (string indexName in mIndexNames)
+            try
             {
-                IndexFile indexFile = mFileSystem.ReadIndex(indexName);
-                if (indexFile == null)
+                mIndexFiles.Clear();
+                foreach (string indexName in mIndexNames)
                 {
-                    mIndexFiles.Add(downloadIndexFile(indexName));
+                    IndexFile indexFile = mFileSystem.ReadIndex(indexName);
+                    if (indexFile == null)
+                    {
+                        mIndexFiles.Add(downloadIndexFile(indexName));
+                    }
+                    else
+                    {
+                        mIndexFiles.Add(indexFile);
+                    }
                 }
-                else
-                {
-                    mIndexFiles.Add(indexFile);
-                }
+            }
+            catch (Exception e)
+            {
+                // Handed to run, which fails the update.
+                mIndexException = e;
             }
             mIsDownloadIndexsOK = true;
         }
@@ -440,6 +457,9 @@ namespace Blaze.FileSystems
         {
             if (mUpdateThread != null)
             {
+                // Ended here, so that it neither keeps its slot nor sets State later.
+                mUpdateThread.Abort();
+                mUpdateThread.Join();
                 mUpdateThread = null;
             }
             stopDownLoadThreads();

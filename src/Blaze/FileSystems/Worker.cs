@@ -98,6 +98,8 @@ namespace Blaze.FileSystems
                     {
                         string message = string.Format("[Worker_Thread]下载失败：{0} {1}", response.StatusCode, url);
                         mLog.Error(message);
+                        // Closed so that its connection is freed.
+                        response.Close();
                         throw new ApplicationException(message);
                     }
 
@@ -142,6 +144,10 @@ namespace Blaze.FileSystems
                 }
                 catch (WebException e)
                 {
+                    if (e.Response != null)
+                    {
+                        e.Response.Close();
+                    }
                     // Any web error is retried while retry is under 3, with a wait of retry
                     // seconds (1, 2, 3). Timeout, keep-alive and receive failures are retried
                     // regardless of the count.

@@ -212,6 +212,7 @@ namespace Blaze.Utilities
             Image newImg;
             ImpCompross(path, ratio, out newImg);
             newImg.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
+            newImg.Dispose();
             // Rewind so the read starts at the first byte.
             ms.Seek(0, 0);
             byte[] data = new Byte[ms.Length];
@@ -252,6 +253,7 @@ namespace Blaze.Utilities
                 o.DrawImage(startImg, new Rectangle(0, 0, toWidth, toHeight), new Rectangle(0, 0, startImg.Width, startImg.Height), GraphicsUnit.Pixel);
                 o.Dispose();
             }
+            startImg.Dispose();
         }
     }
 }
