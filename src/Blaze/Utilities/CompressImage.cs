@@ -22,8 +22,7 @@ namespace Blaze.Utilities
             // A file exactly len bytes long is returned unchanged.
             if (bytes.Length > len)
             {
-                float temp = (float)len / bytes.Length;
-                return CompressPicture(bytes, temp);
+                return CompressPicture(bytes, (float)len / bytes.Length);
             }
             else
             {
@@ -66,8 +65,8 @@ namespace Blaze.Utilities
             UnityEngine.Debug.Log("-->取得像素长度" + rpixels.Length);
             // This reduces to 1 / targetWidth. For width 500 the step is 0.002, so u runs from 0
             // to 0.998.
-            float incX = (1.0f / (float)source.width) * ((float)source.width / (float)targetWidth);
-            float incY = (1.0f / (float)source.height) * ((float)source.height / (float)targetHeight);
+            float incX = (1.0f / source.width) * ((float)source.width / targetWidth);
+            float incY = (1.0f / source.height) * ((float)source.height / targetHeight);
 
             UnityEngine.Debug.Log("-->算出新图宽高" + incX + "-" + incY);
 
@@ -75,7 +74,7 @@ namespace Blaze.Utilities
             {
                 // Modulo gives the column and integer division gives the row of the flat pixel
                 // array.
-                rpixels[px] = source.GetPixelBilinear(incX * ((float)px % targetWidth), incY * ((float)UnityEngine.Mathf.Floor(px / targetWidth)));
+                rpixels[px] = source.GetPixelBilinear(incX * ((float)px % targetWidth), incY * UnityEngine.Mathf.Floor(px / targetWidth));
             }
             result.SetPixels(rpixels, 0);
             result.Apply();
@@ -113,8 +112,7 @@ namespace Blaze.Utilities
                 ms.SetLength(0);    //实测下面这代码会导致下面的img出错，所以这里要先清空
                 ms.Position = 0;    //方便下面的数据会从初始位置赋入再次循环入ms
                 img.Save(ms, format);//用原始的MemoryStream把原始图片数据转化为byte赋值给ms
-                img = System.Drawing.Image.FromStream(ms);
-                return img;
+                return System.Drawing.Image.FromStream(ms);
             }
             // Sizes up to 10 KB under the target are accepted. 200 KB gives a window of 194560 to
             // 204800 bytes.
@@ -171,8 +169,7 @@ namespace Blaze.Utilities
                     search = pauseValue;
                 }
             }
-            img = System.Drawing.Image.FromStream(ms);
-            return img;
+            return System.Drawing.Image.FromStream(ms);
         }
 
         /// <summary>
@@ -214,7 +211,7 @@ namespace Blaze.Utilities
             newImg.Save(ms, System.Drawing.Imaging.ImageFormat.Bmp);
             newImg.Dispose();
             // Rewind so the read starts at the first byte.
-            ms.Seek(0, 0);
+            ms.Seek(0, SeekOrigin.Begin);
             byte[] data = new Byte[ms.Length];
             ms.Read(data, 0, data.Length);
             ms.Dispose();
