@@ -15,7 +15,7 @@ namespace Blaze.FileSystems
         /// Process-wide cap on updaters running at once. Further Start calls are queued, and each
         /// finishing run starts the next queued one from its finally block.
         /// </summary>
-        private const int mMaxWorkerCount = 2;
+        private const int mMaxWorkingCount = 2;
         private static readonly Logging.Log mLog = LogManager.GetLogger(typeof(Updater));
         private static readonly ConcurrentQueue<Updater> mQueuedUpdaters = new ConcurrentQueue<Updater>();
         private static int mWorkingCount;
@@ -160,9 +160,9 @@ namespace Blaze.FileSystems
             // Silent updaters skip waiting for Confirm in the Pending state. Set before queuing,
             // as a queued updater is started by doWork.
             mConfirmed = Silent;
-            if (mWorkingCount >= mMaxWorkerCount)
+            if (mWorkingCount >= mMaxWorkingCount)
             {
-                mLog.Info(string.Format("[Updater_Thread]并发已满({0}/{1})，加入队列，排队={2}", mWorkingCount, mMaxWorkerCount, mQueuedUpdaters.Count));
+                mLog.Info(string.Format("[Updater_Thread]并发已满({0}/{1})，加入队列，排队={2}", mWorkingCount, mMaxWorkingCount, mQueuedUpdaters.Count));
                 State = Statement.Queued;
                 mQueuedUpdaters.Enqueue(this);
                 return;
@@ -227,7 +227,7 @@ namespace Blaze.FileSystems
                 {
                     while (!mIsDownloadIndexsOK)
                     {
-                        if ((int)(DateTime.Now - mStartDownIndexTime).TotalMilliseconds >= Timeout)
+                        if ((DateTime.Now - mStartDownIndexTime).TotalMilliseconds >= Timeout)
                         {
                             mLog.Error("[Updater_Task]下载索引清单超时");
                             State = Statement.Fail;
